@@ -294,7 +294,7 @@ namespace InfinityInstaller
         static bool IsUnder(string folder, string path)
         {
             string root = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
-            if (!root.EndsWith("\\", StringComparison.Ordinal)) root += "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)) root += Path.DirectorySeparatorChar;
             return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
     }

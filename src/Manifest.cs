@@ -26,7 +26,7 @@ namespace InfinityInstaller
         [DataMember(Name = "revert_marker")] public string RevertMarker { get; set; }
 
         /// <summary>Primary first, then the fallback.</summary>
-        public static readonly string[] Sources =
+        public static readonly string[] Sources = Environment.GetEnvironmentVariable("MANIFEST_SOURCES")?.Split(';') ?? new[]
         {
             "https://manifest.example/setup/manifest",
             "https://manifest-mirror.example/setup/manifest",

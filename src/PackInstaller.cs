@@ -144,7 +144,7 @@ namespace InfinityInstaller
 
         static string EnsureTrailingSlash(string path)
         {
-            return path.EndsWith("\\", StringComparison.Ordinal) ? path : path + "\\";
+            return path.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ? path : path + Path.DirectorySeparatorChar;
         }
     }
 
