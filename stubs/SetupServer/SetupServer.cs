@@ -32,6 +32,7 @@ namespace SetupServer
 
     static class Program
     {
+        const string ManifestPath = "/setup/manifest";
         const string PackPath = "/setup/client.zip";
 
         static int Main(string[] args)
@@ -69,13 +70,13 @@ namespace SetupServer
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
-            Console.WriteLine("Serving " + prefix + "setup/manifest");
+            Console.WriteLine("Serving " + prefix.TrimEnd('/') + ManifestPath);
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
                 string path = context.Request.Url.AbsolutePath;
                 byte[] reply = context.Request.HttpMethod != "GET" ? null
-                             : path == "/setup/manifest" ? body
+                             : path == ManifestPath ? body
                              : path == PackPath ? pack
                              : null;
                 context.Response.StatusCode = reply == null ? 404 : 200;
