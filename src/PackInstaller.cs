@@ -103,8 +103,8 @@ namespace InfinityInstaller
                     throw new InvalidDataException("The pack manifest names a file outside the game folder.");
 
                 string moved = Path.Combine(backup, path.Substring(root.Length));
-                if (File.Exists(path)) { Directory.CreateDirectory(backup); File.Move(path, moved); }
-                else if (Directory.Exists(path)) { Directory.CreateDirectory(backup); Directory.Move(path, moved); }
+                if (File.Exists(path)) { Directory.CreateDirectory(Path.GetDirectoryName(moved)); File.Move(path, moved); }
+                else if (Directory.Exists(path)) { Directory.CreateDirectory(Path.GetDirectoryName(moved)); Directory.Move(path, moved); }
             }
 
             return backup;

@@ -17,9 +17,14 @@ namespace InfinityInstaller.Tests
             File.WriteAllText(Path.Combine(_game, _manifest.Remove[0]), "blocker");
         }
 
+        static readonly string Nested = Path.Combine("sub", "c.dll");
+
         [Fact]
         public void Install_extracts_the_pack_and_backs_up_what_it_replaces()
         {
+            Directory.CreateDirectory(Path.Combine(_game, "sub"));
+            File.WriteAllText(Path.Combine(_game, Nested), "nested");
+            _manifest.Remove = new[] { _manifest.Remove[0], Nested };
             string backup = new PackInstaller((text, percent) => { }).Install(_manifest, _game);
 
             Assert.Equal("new a", File.ReadAllText(Path.Combine(_game, "a.txt")));
@@ -27,6 +32,8 @@ namespace InfinityInstaller.Tests
             Assert.Equal("old b", File.ReadAllText(Path.Combine(backup, "b.txt")));
             Assert.False(File.Exists(Path.Combine(_game, _manifest.Remove[0])));
             Assert.Equal("blocker", File.ReadAllText(Path.Combine(backup, _manifest.Remove[0])));
+            Assert.False(File.Exists(Path.Combine(_game, Nested)));
+            Assert.Equal("nested", File.ReadAllText(Path.Combine(backup, Nested)));
         }
 
         [Fact]
