@@ -121,8 +121,7 @@ namespace InfinityInstaller
             _status.Text = "Checking for the current client pack…";
 
             string error = null;
-            Manifest manifest = await Task.Run(() => Manifest.Fetch(out error));
-            _manifest = manifest;
+            _manifest = await Task.Run(() => Manifest.Fetch(out error));
 
             if (_manifest == null)
             {
